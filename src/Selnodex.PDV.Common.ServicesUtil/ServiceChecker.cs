@@ -23,11 +23,14 @@ namespace Selnodex.PDV.Common.ServicesUtil
         {
             var servicePath = GetServicePath();
 
-            if (servicePath == null)
-            {
-                return string.Empty;
-            }
+            return servicePath == null ? string.Empty : GetConnectionString(servicePath);
+        }
 
+        /// <summary>
+        /// The provider connection string of PDVEntities in the config beside that executable.
+        /// </summary>
+        public static string GetConnectionString(string servicePath)
+        {
             var pdvEntities = GetPDVEntities(XDocument.Load(servicePath + ".config"));
             var builder = new DbConnectionStringBuilder { ConnectionString = pdvEntities.Attribute("connectionString").Value };
 

@@ -23,7 +23,7 @@ namespace Selnodex.PDV.UpdateApplicationService.Data.States
 
             context.ServiceName = ServiceChecker.IntegrationServiceName;
             context.ServiceRootDirectory = new FileInfo(servicePath).Directory;
-            context.ConnectionString = ServiceChecker.GetConnectionString();
+            context.ConnectionString = ServiceChecker.GetConnectionString(servicePath);
             context.AppParametroStructureExists = new AppParametroAdoRepository(context.ConnectionString).CheckIfAppParametroStructureExists();
 
             var integrationVerify = new IntegrationVerify(context.ConnectionString);
