@@ -150,7 +150,7 @@ namespace Selnodex.PDV.UpdateApplicationService.Setup.View
                     }
                     else
                     {
-                        ChangePanel(pnlSetupType, pnlStateFinish);
+                        ChangePanel(pnlStateBegin, pnlStateFinish);
                     }
                 }
                 else
