@@ -68,8 +68,7 @@ namespace Selnodex.PDV.UpdateApplicationService.Setup.View
 
             // Exactly one radio button is checked here, so the Create button alone decides the
             // mode.
-            var isServiceCreate = rdoStateBeginCreateService.Checked;
-            _context.IsServiceCreate = isServiceCreate;
+            _context.IsServiceCreate = rdoStateBeginCreateService.Checked;
             
             // The handler is attached to the state object current before Request, so progress from
             // that state reaches the checklist.
